@@ -10,7 +10,7 @@ dotnet build src -c Release -v q -nologo
 dotnet build stubs/ModrinthApp -c Release -v q -nologo
 python3 -m http.server "$PACK_PORT" --bind 127.0.0.1 --directory stubs/pack >/dev/null 2>&1 & pack=$!
 python3 stubs/mcserver.py 25599 20 Alex Steve >/dev/null 2>&1 & mc=$!
-trap 'kill $pack $mc' EXIT
+trap 'kill $pack $mc 2>/dev/null' EXIT
 app="${XDG_DATA_HOME:-$HOME/.local/share}/Modrinth App"
 mkdir -p "$app" && cp -r stubs/ModrinthApp/bin/Release/net48/. "$app/"
 echo "{\"url\": \"http://127.0.0.1:$PACK_PORT/\"}" > src/bin/Release/net48/launcher.json
