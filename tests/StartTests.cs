@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace SeldaNia.Tests;
@@ -17,5 +18,7 @@ public class StartTests
         Assert.True((int)init["maxRam"]! >= 4096);
         Assert.Equal(1280, (int)init["settings"]!["resW"]!);
         l.Setup("Server nicht erreichbar");
+        // The embedded page was unpacked for the browser control
+        Assert.Contains("chrome.webview.postMessage", File.ReadAllText(Path.Combine(l.Data, "SeldaNia", "ui-1.0.0", "index.html")));
     }
 }
