@@ -29,6 +29,7 @@ sealed class Launcher : IDisposable
 
     public readonly string Home = Path.Combine(Path.GetTempPath(), "seldania-" + Guid.NewGuid().ToString("N"));
     public string Pack => Path.Combine(Home, "pack");
+    public string App => Path.Combine(Home, "app");
     public string Data => Path.Combine(Home, ".config");
     public string Profiles => Path.Combine(Data, "ModrinthApp", "profiles");
     public string SettingsFile => Path.Combine(Data, "SeldaNia", "settings.json");
@@ -102,7 +103,7 @@ sealed class Launcher : IDisposable
 
     public void Write(string path, object json) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonSerializer.Serialize(json)); }
     public void Manifest(object manifest) => Write(Path.Combine(Pack, "manifest.json"), manifest);
-    public void Settings(string? profile = null) => Write(SettingsFile, new { Url, Profile = profile, CloseAfter = false });
+    public void Settings(string? profile = null) => Write(SettingsFile, new { Profile = profile, CloseAfter = false });
     public JsonNode SavedSettings() => JsonNode.Parse(File.ReadAllText(SettingsFile))!;
 
     /// <summary>A profile of the Modrinth stand-in's data folder, with the server's theme mod when it is a server profile.</summary>
@@ -114,9 +115,12 @@ sealed class Launcher : IDisposable
         return mods;
     }
 
-    public Launcher Start(string? program = null, string? workDir = null)
+    /// <summary>Starts a copy of the built program, pointed at the pack server by a launcher.json beside it.</summary>
+    public Launcher Start(string? workDir = null)
     {
-        var psi = Env(new ProcessStartInfo("mono", $"\"{program ?? Path.Combine(ProgramDir, "SeldaNia.exe")}\"")
+        if (!File.Exists(Path.Combine(App, "SeldaNia.exe"))) Copy(ProgramDir, App);
+        Write(Path.Combine(App, "launcher.json"), new { url = Url });
+        var psi = Env(new ProcessStartInfo("mono", $"\"{Path.Combine(App, "SeldaNia.exe")}\"")
         { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir ?? Home });
         Directory.CreateDirectory(Home);
         Process = Process.Start(psi)!;
