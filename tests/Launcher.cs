@@ -24,7 +24,7 @@ sealed class Launcher : IDisposable
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
     static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-    public static readonly string ProgramDir = Path.Combine(Root, "src", "bin", Config, "net48");
+    static readonly string ProgramDir = Path.Combine(Root, "src", "bin", Config, "net48");
     static readonly string ModrinthBuild = Path.Combine(Root, "stubs", "ModrinthApp", "bin", Config, "net48");
 
     public readonly string Home = Path.Combine(Path.GetTempPath(), "seldania-" + Guid.NewGuid().ToString("N"));
@@ -75,14 +75,10 @@ sealed class Launcher : IDisposable
     }
 
     /// <summary>Runs the Modrinth stand-in as the launcher does, with a pack (or without: the instance list).</summary>
-    public string RunModrinth(string args = "") => Run("mono", $"\"{Path.Combine(InstallModrinth(), "Modrinth App.exe")}\" {args}");
-
-    public string Run(string file, string args)
+    public string RunModrinth(string args = "")
     {
-        var psi = Env(new ProcessStartInfo(file, args) { RedirectStandardOutput = true });
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd(); p.WaitForExit();
-        return output;
+        using var p = Process.Start(Env(new ProcessStartInfo("mono", $"\"{Path.Combine(InstallModrinth(), "Modrinth App.exe")}\" {args}") { RedirectStandardOutput = true }))!;
+        return p.StandardOutput.ReadToEnd();
     }
 
     ProcessStartInfo Env(ProcessStartInfo psi)
@@ -122,7 +118,6 @@ sealed class Launcher : IDisposable
         Write(Path.Combine(App, "launcher.json"), new { url = Url });
         var psi = Env(new ProcessStartInfo("mono", $"\"{Path.Combine(App, "SeldaNia.exe")}\"")
         { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir ?? Home });
-        Directory.CreateDirectory(Home);
         Process = Process.Start(psi)!;
         Process.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("{") == true) try { messages.Add(JsonNode.Parse(e.Data)!); } catch (JsonException) { } };
         Process.ErrorDataReceived += (_, e) => { lock (stderr) stderr.AppendLine(e.Data); };
@@ -133,9 +128,9 @@ sealed class Launcher : IDisposable
     public void Send(object message) { Process.StandardInput.WriteLine(JsonSerializer.Serialize(message)); Process.StandardInput.Flush(); }
 
     /// <summary>Reads the posted messages up to the next one of this type that fits.</summary>
-    public JsonNode Next(string type, Func<JsonNode, bool>? when = null, int seconds = 30)
+    public JsonNode Next(string type, Func<JsonNode, bool>? when = null)
     {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
+        var end = DateTime.UtcNow.AddSeconds(30);
         while (messages.TryTake(out var m, (int)Math.Max(0, (end - DateTime.UtcNow).TotalMilliseconds)))
         {
             Seen.Add(m);
@@ -143,9 +138,9 @@ sealed class Launcher : IDisposable
         }
         lock (stderr) throw new TimeoutException($"no '{type}' message; seen:\n{string.Join("\n", Seen.Select(s => s.ToJsonString()))}\n{stderr}");
     }
-    public JsonNode State(string status, int seconds = 30) => Next("state", m => (string?)m["status"] == status, seconds);
-    public JsonNode Setup(string title, int seconds = 30) => Next("setup", m => (string?)m["title"] == title, seconds);
-    public JsonNode Log(string text, int seconds = 30) => Next("log", m => ((string?)m["text"])!.Contains(text), seconds);
+    public JsonNode State(string status) => Next("state", m => (string?)m["status"] == status);
+    public JsonNode Setup(string title) => Next("setup", m => (string?)m["title"] == title);
+    public JsonNode Log(string text) => Next("log", m => ((string?)m["text"])!.Contains(text));
     public JsonNode Toast(string text) => Next("toast", m => (string?)m["text"] == text);
 
     public void Dispose()
