@@ -56,7 +56,9 @@ sealed class Launcher : IDisposable
     }
     void Helper(string file, string args, int port)
     {
-        helpers.Add(Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!);
+        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
+        p.BeginErrorReadLine(); p.BeginOutputReadLine();   // drained, so a full pipe never stalls the server
+        helpers.Add(p);
         for (var i = 0; i < 100; i++) { try { new TcpClient("127.0.0.1", port).Close(); return; } catch (SocketException) { Thread.Sleep(100); } }
         throw new TimeoutException(file + " " + args);
     }
