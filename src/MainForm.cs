@@ -26,7 +26,7 @@ namespace SeldaNia;
 internal sealed class MainForm : Form
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(15) };
-    static readonly string Version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
+    static readonly string Version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0.0";
 
     // Update-Quelle: Modrinths offizielles Manifest der eigenen App
     const string ModrinthUpdates = "https://launcher-files.modrinth.com/updates.json";

@@ -13,13 +13,13 @@ public class StartTests
         l.Start().Send(new { type = "ready" });
         Assert.False((bool)l.Next("win")["max"]!);
         var init = l.Next("init");
-        Assert.Equal("1.0.0", (string?)init["version"]);
+        Assert.Equal("1.0.0.0", (string?)init["version"]);
         Assert.Empty(init["profiles"]!.AsArray());
         Assert.True((int)init["maxRam"]! >= 4096);
         Assert.Equal(1280, (int)init["settings"]!["resW"]!);
         l.Setup("Server nicht erreichbar");
         // The embedded page was unpacked for the browser control
-        Assert.Contains("chrome.webview.postMessage", File.ReadAllText(Path.Combine(l.Data, "SeldaNia", "ui-1.0.0", "index.html")));
+        Assert.Contains("chrome.webview.postMessage", File.ReadAllText(Path.Combine(l.Data, "SeldaNia", "ui-1.0.0.0", "index.html")));
     }
 
     [Fact]
@@ -35,6 +35,9 @@ public class StartTests
         l.ServePack();
         Assert.Equal("installModrinth", Action());
         l.InstallModrinth();
+        Assert.Equal("createProfile", Action());
+        // The installed build's own four-part version is not an update
+        l.Manifest(new { version = "1", mods = new object[0], pack, launcher = new { version = "1.0.0.0", file = "SeldaNia.exe", sha1 = "0", size = 1 } });
         Assert.Equal("createProfile", Action());
         l.Manifest(new { version = "1", mods = new object[0], pack, launcher = new { version = "1.0.1", file = "SeldaNia.exe", sha1 = "0", size = 1 } });
         Assert.Equal("selfUpdate", Action());
