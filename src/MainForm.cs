@@ -558,7 +558,7 @@ internal sealed class MainForm : Form
     {
         var dir = ModsDir(); if (dir == null) { Toast("Kein Profil ausgewählt."); return; }
         if (manifest == null) { Toast("Server nicht erreichbar – erst verbinden, dann importieren."); return; }
-        var eigen = manifest.mods.Select(e => e.file).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var serverFiles = manifest.mods.Select(e => e.file).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var serverIds = manifest.mods.Select(e => e.id).ToHashSet();
         var n = 0;
         foreach (var f in Directory.GetFiles(dir).Select(Path.GetFileName))
@@ -567,7 +567,7 @@ internal sealed class MainForm : Form
             if (f.EndsWith(".jar.disabled", StringComparison.OrdinalIgnoreCase)) jar = f[..^".disabled".Length];
             else if (f.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)) jar = f;
             else continue;
-            if (eigen.Contains(jar) || serverIds.Contains(ModId(jar)) || Eigene().Contains(jar, StringComparer.OrdinalIgnoreCase)) continue;
+            if (serverFiles.Contains(jar) || serverIds.Contains(ModId(jar)) || Eigene().Contains(jar, StringComparer.OrdinalIgnoreCase)) continue;
             Eigene().Add(jar); Log("+ eigene Mod erkannt: " + jar, "ok"); n++;
         }
         settings.Save();
@@ -584,13 +584,13 @@ internal sealed class MainForm : Form
     void AddCustom(List<string> paths)
     {
         var dir = ModsDir(); if (dir == null) { Toast("Kein Profil ausgewählt."); return; }
-        var eigen = manifest?.mods.Select(e => e.file).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>();
+        var serverFiles = manifest?.mods.Select(e => e.file).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>();
         var serverIds = manifest?.mods.Select(e => e.id).ToHashSet() ?? new HashSet<string>();
         var n = 0;
         foreach (var p in paths.Where(p => p.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)))
         {
             var name = Path.GetFileName(p);
-            if (eigen.Contains(name) || serverIds.Contains(ModId(name))) { Log("✖ " + name + ": gehört zum Server-Stand und kann nicht ersetzt werden.", "err"); Toast(name + " ist schon Teil des Server-Stands."); continue; }
+            if (serverFiles.Contains(name) || serverIds.Contains(ModId(name))) { Log("✖ " + name + ": gehört zum Server-Stand und kann nicht ersetzt werden.", "err"); Toast(name + " ist schon Teil des Server-Stands."); continue; }
             try { File.Copy(p, Path.Combine(dir, name), true); if (!Eigene().Contains(name, StringComparer.OrdinalIgnoreCase)) Eigene().Add(name); Log("+ eigene Mod: " + name, "ok"); n++; }
             catch (Exception e) { Log("✖ " + name + ": " + e.Message, "err"); }
         }
