@@ -67,7 +67,7 @@ internal sealed class MainForm : Form
     }
 
     const string DevAdresse = "localhost:25566";
-    string BaseUrl { get { var u = settings.Url; if (string.IsNullOrEmpty(u)) u = "https://launcher.example/pack/"; return u.EndsWith('/') ? u : u + "/"; } }
+    string BaseUrl { get { var u = settings.Url; if (string.IsNullOrEmpty(u)) u = Program.DefaultUrl; return u.EndsWith('/') ? u : u + "/"; } }
     // Dev-Modus: Mod-Ordner des lokalen Devservers. Fehlt der Ordner, gilt nur der normale Server-Stand.
     static readonly string DevQuelle = @"E:\Desktop\FivemProject\MouckivileDevServer\Client Mods";
 
