@@ -16,8 +16,7 @@ internal static class Program
         {
             // With no process path this checks ".old" relative to the working directory, and any
             // failure is ignored.
-            string exePath = Environment.ProcessPath ?? "";
-            string old = exePath + ".old";
+            string old = (Environment.ProcessPath ?? "") + ".old";
             // The leftover is deleted before the form starts, so a failed delete never blocks
             // launching.
             if (System.IO.File.Exists(old)) System.IO.File.Delete(old);
