@@ -201,8 +201,7 @@ internal sealed class MainForm : Form
                     {
                         var url = (string?)m["url"];
                         // Nur Twitch, YouTube, TikTok, Instagram, Discord und die eigene Seite – der Link kommt von außen
-                        Uri? u;
-                        if (url != null && Uri.TryCreate(url, UriKind.Absolute, out u) && u.Scheme == "https"
+                        if (url != null && Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == "https"
                             && new[] { "twitch.tv", "youtube.com", "tiktok.com", "instagram.com", "discord.gg", "launcher.example" }
                                 .Any(h => u.Host == h || u.Host.EndsWith("." + h)))
                             Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true });
