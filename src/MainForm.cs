@@ -709,7 +709,7 @@ internal sealed class MainForm : Form
         }
     }
 
-    // ---- Start über die Modrinth-App (Weg 1) -----------------------------------------
+    // ---- Start über die Modrinth-App ------------------------------------------------
 
     // Erst ein ausdrücklich gewählter Pfad, dann: laufender Prozess > Registry – sonst der Nutzer wählt die Datei selbst.
     static string ModrinthExe()
